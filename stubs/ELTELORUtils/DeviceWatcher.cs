@@ -31,7 +31,8 @@ namespace ELTELORUtils
                     {
                         if (Watcher == null)
                         {
-                            Watcher = new Thread(Watch);
+                            string[] known = Plugged();
+                            Watcher = new Thread(() => Watch(known));
                             Watcher.Name = "DeviceWatcher";
                             Watcher.IsBackground = true;
                             Watcher.Start();
@@ -62,9 +63,8 @@ namespace ELTELORUtils
             return string.IsNullOrEmpty(bus) || !Directory.Exists(bus) ? new string[0] : Directory.GetDirectories(bus);
         }
 
-        private void Watch()
+        private void Watch(string[] known)
         {
-            string[] known = Plugged();
             while (Watcher == Thread.CurrentThread)
             {
                 Thread.Sleep(100);
