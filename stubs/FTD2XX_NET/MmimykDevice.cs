@@ -142,7 +142,8 @@ namespace FTD2XX_NET
                         break;
                     case 0x005:
                         CloseFiles();
-                        File.Copy(Path.Combine(Folder, "0", "mmimyk.bin"), Path.Combine(Folder, "flash.bin"), true);
+                        if (File.Exists(Path.Combine(Folder, "0", "mmimyk.bin")))
+                            File.Copy(Path.Combine(Folder, "0", "mmimyk.bin"), Path.Combine(Folder, "flash.bin"), true);
                         BusyUntil = DateTime.Now.AddSeconds(2);
                         break;
                     case 0x006:

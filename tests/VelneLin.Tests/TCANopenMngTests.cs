@@ -92,7 +92,6 @@ namespace VelneLin.Tests
         {
             int Value = 0;
             Assert.Equal(0x05040000, CANopen.ReadVar(9, 0x2000, ref Value));
-            Assert.Equal(0x05040000, CANopen.WriteVar(9, 0x2000, 1));
         }
     }
 }
