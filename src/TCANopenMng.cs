@@ -369,11 +369,11 @@ namespace VelneLin
                 if (form.InvokeRequired)
                     form.BeginInvoke(method, args);
                 else
-                    method.Method.Invoke(method.Target, args);
+                    method.DynamicInvoke(args);
             }
             else
             {
-                method.Method.Invoke(method.Target, args);
+                method.DynamicInvoke(args);
             }				
         }
 

@@ -77,10 +77,11 @@ namespace VelneLin.Tests
         [Fact]
         public void Node1IsAliveWhileTheDeviceIsOpen()
         {
-            int Changes = 0;
+            int Changes = 0, LoggerChanges = 0;
             CANopen.DeviceStatusChanged += () => Changes++;
+            CANopen.DeviceStatusChanged += () => LoggerChanges++;
             Assert.True(Bus.Until(() => CANopen.IsAlive(1), 6000));
-            Assert.True(Changes > 0);
+            Assert.True(Changes > 0 && LoggerChanges > 0);
             Assert.False(CANopen.IsAlive(2));
 
             Bus.ElveRel.CloseConnection();
