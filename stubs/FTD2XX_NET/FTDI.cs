@@ -28,7 +28,7 @@ namespace FTD2XX_NET
         private MmimykDevice Device;
         private string Serial;
 
-        internal static string[] PluggedFolders()
+        private static string[] PluggedFolders()
         {
             string Bus = Environment.GetEnvironmentVariable("FTDI_STUB_DEVICES");
             if (string.IsNullOrEmpty(Bus) || !Directory.Exists(Bus))

@@ -74,10 +74,13 @@ namespace FTD2XX_NET
                         Input.RemoveAt(0);
                         continue;
                     }
-                    if (Input.Count < 12 || Input.Count < 12 + Word(Input, 10))
+                    if (Input.Count < 12)
+                        break;
+                    int size = 12 + Word(Input, 10);
+                    if (Input.Count < size)
                         break;
 
-                    byte[] record = Input.GetRange(0, 12 + Word(Input, 10)).ToArray();
+                    byte[] record = Input.GetRange(0, size).ToArray();
                     Input.RemoveRange(0, record.Length);
                     if (DateTime.Now < BusyUntil)
                         continue;
