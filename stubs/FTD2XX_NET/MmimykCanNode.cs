@@ -51,7 +51,7 @@ namespace FTD2XX_NET
             byte[] value = null;
             if (cmd == 0x40 && !Store.TryGetValue(address, out value))
                 Abort(answer, address, 0x06020000);
-            else if (cmd == 0x40 && value.Length <= 4)
+            else if (cmd == 0x40 && value.Length > 0 && value.Length <= 4)
                 Answer(answer, (byte)(0x43 | (4 - value.Length) << 2), address, value);
             else if (cmd == 0x40)
             {
