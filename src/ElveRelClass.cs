@@ -193,7 +193,10 @@ namespace VelneLin
             bool res = (ReceiveBuffer[7] == 0);
             int Len = (ReceiveBuffer[8] << 8) | ReceiveBuffer[9];
             if (Len < 13)
+            {
+                RemoveFromBuffer(12 + Len);
                 return (false);
+            }
             size = (long)((ReceiveBuffer[25] << 24) | (ReceiveBuffer[26] << 16) | (ReceiveBuffer[27] << 8) | ReceiveBuffer[28]);
 
             type = ReceiveBuffer[6];
@@ -486,11 +489,11 @@ namespace VelneLin
 
         public bool UpdateBios(string cBiosPath)
         {
-            FormatDisk(0);
             string cBiosName = "mmimyk.bin";
             if (!File.Exists(cBiosPath + "\\" + cBiosName))
                 return false;
 
+            FormatDisk(0);
             Byte[] Content= File.ReadAllBytes(cBiosPath + "\\" + cBiosName);
             ProgressPos= 0;
             ProgressMax=Content.Length;

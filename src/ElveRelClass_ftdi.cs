@@ -318,7 +318,7 @@ namespace VelneLin
             string[] Descarray;
             string[] COMarray;
 
-            int NumElverel=GetElveRelList(out IDarray, out Descarray, out COMarray);
+            int NumElverel=Math.Max(0, GetElveRelList(out IDarray, out Descarray, out COMarray));
 
             if (NumElverel != NumElverelConnected)
             {

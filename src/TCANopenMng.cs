@@ -246,111 +246,115 @@ namespace VelneLin
             bool notIdle;
 
             Debug.WriteLine("CANOpenMng::Workerthread: started");
-            try
+            // A throw releases the waiting requests below, and the loop then starts again.
+            while (ReaderLoop)
             {
-
-                while (ReaderLoop)
+                try
                 {
-                    bool aliveDeviceChanged = false;
-                    notIdle = true;
 
-                    lock (DriverLock)
+                    while (ReaderLoop)
                     {
-                        // Heartbeat tracking is double-buffered: frames set flags in the work
-                        // array, and once every HeartbeatTimeout ms the work array is copied into
-                        // the image array that IsAlive reads and is then cleared. A node stays
-                        // online while it sends at least once per window.
-                        m_CurrentTimeAlive = DateTime.Now;
-                        double TimeSpanCheckAlive = m_CurrentTimeAlive.Subtract(m_StartTimeAlive).TotalMilliseconds;
+                        bool aliveDeviceChanged = false;
+                        notIdle = true;
 
-                        if (TimeSpanCheckAlive >= HeartbeatTimeout)
+                        lock (DriverLock)
                         {
-                            lock (m_isAliveDeviceImage)
+                            // Heartbeat tracking is double-buffered: frames set flags in the work
+                            // array, and once every HeartbeatTimeout ms the work array is copied into
+                            // the image array that IsAlive reads and is then cleared. A node stays
+                            // online while it sends at least once per window.
+                            m_CurrentTimeAlive = DateTime.Now;
+                            double TimeSpanCheckAlive = m_CurrentTimeAlive.Subtract(m_StartTimeAlive).TotalMilliseconds;
+
+                            if (TimeSpanCheckAlive >= HeartbeatTimeout)
                             {
-                                for (int x = 0; x < 128; x++)
+                                lock (m_isAliveDeviceImage)
                                 {
-                                    if (m_isAliveDeviceImage[x] != m_isAliveDeviceWork[x]) 
-                                        aliveDeviceChanged = true;
-                                    m_isAliveDeviceImage[x] = m_isAliveDeviceWork[x];
-                                    m_isAliveDeviceWork[x] = false;
+                                    for (int x = 0; x < 128; x++)
+                                    {
+                                        if (m_isAliveDeviceImage[x] != m_isAliveDeviceWork[x]) 
+                                            aliveDeviceChanged = true;
+                                        m_isAliveDeviceImage[x] = m_isAliveDeviceWork[x];
+                                        m_isAliveDeviceWork[x] = false;
+                                    }
+                                }
+
+                                m_StartTimeAlive = DateTime.Now;
+                                // After a swap the loop does not sleep, so pending requests are
+                                // handled in the same pass.
+                                notIdle = false; // do not preempt thread
+                            }
+
+                            if (HandlePendingRequests())
+                                notIdle = false;
+
+                            if (notIdle)
+                                Thread.Sleep(1);
+
+                            // Replaces the earlier value: when the driver is open the thread does not
+                            // wait 1000 ms at the end of the pass, and when it is closed it polls
+                            // slowly.
+                            notIdle = !Driver.IsCommunicationOpen();
+                        }
+
+                        // The event is raised outside DriverLock, so a handler that calls back into
+                        // this class cannot deadlock with the worker thread.
+                        if (aliveDeviceChanged)
+                        {
+                            // no handled event call in lock !!
+                            CallDelegateThreadSafeAsync(OnDeviceStatusChanged);
+                        }
+
+                        if (AutoremoveExpiredRequests)
+                        {
+                            // rimuove eventuali elementi di CanReq che sono scaduti
+                            lock (CANRequest)
+                            {
+                                for (int i = 0; i < CANRequest.Count; i++)
+                                {
+                                    // Requests with Mode bit 4 set (repeating reads) are kept after
+                                    // they finish; all others are dropped once Status passes 100.
+                                    if (CANRequest[i].Status > 100 && (CANRequest[i].Mode & 4) == 0)
+                                    {
+                                        RemoveRequest(CANRequest[i]);
+                                        // The index goes back one after a removal so the element that
+                                        // moved into this slot is still checked.
+                                        i--;
+                                    }
                                 }
                             }
 
-                            m_StartTimeAlive = DateTime.Now;
-                            // After a swap the loop does not sleep, so pending requests are
-                            // handled in the same pass.
-                            notIdle = false; // do not preempt thread
+                            // rimuove eventuali elementi di ReceiveDomain che sono scaduti
+                            lock (ReceiveDomain)
+                            {
+                                for (int i = 0; i < ReceiveDomain.Count; i++)
+                                {
+                                    if (ReceiveDomain[i].Status > 100)
+                                    {
+                                        RemoveRequest(ReceiveDomain[i]);
+                                        i--;
+                                    }
+                                }
+                            }
                         }
-
-                        if (HandlePendingRequests())
-                            notIdle = false;
 
                         if (notIdle)
-                            Thread.Sleep(1);
-
-                        // Replaces the earlier value: when the driver is open the thread does not
-                        // wait 1000 ms at the end of the pass, and when it is closed it polls
-                        // slowly.
-                        notIdle = !Driver.IsCommunicationOpen();
+                            Thread.Sleep(1000); // intervallo tra una lettura e l'altra
                     }
-
-                    // The event is raised outside DriverLock, so a handler that calls back into
-                    // this class cannot deadlock with the worker thread.
-                    if (aliveDeviceChanged)
-                    {
-                        // no handled event call in lock !!
-                        CallDelegateThreadSafeAsync(OnDeviceStatusChanged);
-                    }
-
-                    if (AutoremoveExpiredRequests)
-                    {
-                        // rimuove eventuali elementi di CanReq che sono scaduti
-                        lock (CANRequest)
-                        {
-                            for (int i = 0; i < CANRequest.Count; i++)
-                            {
-                                // Requests with Mode bit 4 set (repeating reads) are kept after
-                                // they finish; all others are dropped once Status passes 100.
-                                if (CANRequest[i].Status > 100 && (CANRequest[i].Mode & 4) == 0)
-                                {
-                                    RemoveRequest(CANRequest[i]);
-                                    // The index goes back one after a removal so the element that
-                                    // moved into this slot is still checked.
-                                    i--;
-                                }
-                            }
-                        }
-
-                        // rimuove eventuali elementi di ReceiveDomain che sono scaduti
-                        lock (ReceiveDomain)
-                        {
-                            for (int i = 0; i < ReceiveDomain.Count; i++)
-                            {
-                                if (ReceiveDomain[i].Status > 100)
-                                {
-                                    RemoveRequest(ReceiveDomain[i]);
-                                    i--;
-                                }
-                            }
-                        }
-                    }
-
-                    if (notIdle)
-                        Thread.Sleep(1000); // intervallo tra una lettura e l'altra
                 }
-            }
-            catch (ThreadAbortException)
-            {
-                // ignore -> quit thread
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine(ex.ToString());
-            }
-            finally
-            {
-                // Make sure all threads are released
-                ClearRequestList();
+                catch (ThreadAbortException)
+                {
+                    // ignore -> quit thread
+                }
+                catch (Exception ex)
+                {
+                    Debug.WriteLine(ex.ToString());
+                }
+                finally
+                {
+                    // Make sure all threads are released
+                    ClearRequestList();
+                }
             }
 
             Debug.WriteLine("CANOpenMng::Workerthread: ended.");
@@ -595,7 +599,12 @@ namespace VelneLin
             lock (CANRequest)
             {
                 foreach (TCANrequest Req in CANRequest)
+                {
+                    // A request still waiting ends with the general error, not as a success.
+                    if (Req.Status <= 100)
+                        Req.ReturnCode = 0x8000000;
                     Req.Status = 124;
+                }
 
                 CANRequest.Clear();
             }
@@ -949,7 +958,7 @@ namespace VelneLin
                                 // Progress uses the pointer before it moves forward, and it is
                                 // capped at 100 so the request still counts as in progress until
                                 // the final check below.
-                                Req.Status = 1 + Req.NextDataPointer * 100 / Req.Data.Length;
+                                Req.Status = 1 + Req.NextDataPointer * 100 / Math.Max(1, Req.Data.Length);
                                 if (Req.Status > 100) Req.Status = 100;
 
                                 data = new byte[8];
@@ -1121,7 +1130,7 @@ namespace VelneLin
                     // Progress is stored in Status as 1..100 so it stays inside the "in progress"
                     // range (1..100) that timeouts and frame matching look for; values above 100
                     // mean finished. Example: pointer 14 of 20 bytes gives 1 + 70 = 71.
-                    req.Status = 1 + req.NextDataPointer * 100 / req.Data.Length;
+                    req.Status = 1 + req.NextDataPointer * 100 / Math.Max(1, req.Data.Length);
                     if (req.Status > 100) req.Status = 100;
 
                     Array.Copy(data, 1, req.Data, req.NextDataPointer, BytesToCopy);
@@ -1164,7 +1173,7 @@ namespace VelneLin
                 }
                 else
                 {
-                    req.Status = 1 + req.NextDataPointer * 100 / req.Data.Length;
+                    req.Status = 1 + req.NextDataPointer * 100 / Math.Max(1, req.Data.Length);
                     if (req.Status > 100) req.Status = 100;
 
                     data = new byte[8];

@@ -108,6 +108,7 @@ namespace VelneLin
             int ret = WriteToVCAN(CobID, (byte)(Extended ? 1 : 0), (byte)Len, Data);
             // Only a negative DLL result counts as a failed write.
             if (ret < 0) return false;
+            Raise_OnSentCANframeEvent(CobID, Extended, (byte)Len, Data);
             return true;
         }
     }

@@ -165,7 +165,10 @@ namespace VelneLin.Tests
             Assert.Equal(Image, File.ReadAllBytes(Path.Combine(Bus.Device, "flash.bin")));
             Assert.False(File.Exists(Bus.Disk0("mmimyk.bin")));
             Assert.Equal("1.00", ElveRel.ElveRelVersionStr);
+
+            File.WriteAllText(Bus.Disk0("keep.txt"), "data");
             Assert.False(ElveRel.UpdateBios(Path.Combine(Bus.Folder, "none")));
+            Assert.True(File.Exists(Bus.Disk0("keep.txt")));
         }
 
         [Fact]

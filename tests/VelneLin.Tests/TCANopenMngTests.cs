@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelneLin.Tests
@@ -89,10 +91,26 @@ namespace VelneLin.Tests
         }
 
         [Fact]
-        public void ARequestToANodeNotOnTheBusTimesOut()
+        public void ARequestToANodeNotOnTheBusTimesOutAndAThrowingHandlerStopsNoLaterRequest()
         {
             int Value = 0;
+            CANopen.OnRequestCompleted += Req => { if (Req.ReturnCode == 0x05040000) throw new InvalidOperationException(); };
             Assert.Equal(0x05040000, CANopen.ReadVar(9, 0x2000, ref Value));
+            Thread.Sleep(100);
+
+            Task<int> Write = Task.Run(() => CANopen.WriteVar(1, 0x2003, 1));
+            Assert.True(Write.Wait(5000));
+            Assert.Equal(0, Write.Result);
+        }
+
+        [Fact]
+        public void ARequestWaitingWhenTheManagerQuitsFails()
+        {
+            int Value = 0;
+            Task<int> Read = Task.Run(() => CANopen.ReadVar(9, 0x2000, ref Value));
+            Thread.Sleep(200);
+            CANopen.Quit();
+            Assert.Equal(0x08000000, Read.Result);
         }
     }
 }

@@ -80,6 +80,8 @@ namespace VelneLin.Tests
             TCANopenMng CANopen = new TCANopenMng(Driver);
             TCANopenMng.TCANrequest Done = null;
             CANopen.OnRequestCompleted += Req => Done = Req;
+            int Sent = 0;
+            Driver.OnSentCANframe += (CobID, Ext, Len, Data, Error) => Sent++;
             try
             {
                 Send(0x4005, new byte[] { 0x21, 0x12, 0x00, 0x34 }.Concat(BitConverter.GetBytes(Size)).ToArray());
@@ -90,6 +92,7 @@ namespace VelneLin.Tests
                     Assert.NotNull(Receive());
                 }
                 Assert.True(Bus.Until(() => Done != null));
+                Assert.Equal(Segments.Length + 1, Sent);
                 return Done;
             }
             finally
