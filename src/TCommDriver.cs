@@ -20,23 +20,23 @@ namespace VelneLin
 				// Lock-free subscribe: the new list is built from a snapshot and only stored if no
 				// other thread changed the field meanwhile, otherwise the loop retries with the
 				// fresh value, so concurrent adds are never lost.
-				ReceivedCANframeEventHandler oldReceivedCANframe, webstieReceivedCANframe;
+				ReceivedCANframeEventHandler oldReceivedCANframe, newReceivedCANframe;
 				do {
 					oldReceivedCANframe = receivedCANframeEvent;
-					webstieReceivedCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldReceivedCANframe, value);
+					newReceivedCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldReceivedCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref receivedCANframeEvent, webstieReceivedCANframe, oldReceivedCANframe) != oldReceivedCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref receivedCANframeEvent, newReceivedCANframe, oldReceivedCANframe) != oldReceivedCANframe);
 			}
 			remove
 			{
 				// Same retry loop for removal; removing a handler that is not subscribed leaves
 				// the list unchanged.
-				ReceivedCANframeEventHandler oldReceivedCANframe, webstieReceivedCANframe;
+				ReceivedCANframeEventHandler oldReceivedCANframe, newReceivedCANframe;
 				do {
 					oldReceivedCANframe = receivedCANframeEvent;
-					webstieReceivedCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldReceivedCANframe, value);
+					newReceivedCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldReceivedCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref receivedCANframeEvent, webstieReceivedCANframe, oldReceivedCANframe) != oldReceivedCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref receivedCANframeEvent, newReceivedCANframe, oldReceivedCANframe) != oldReceivedCANframe);
 			}
 		}
 
@@ -45,21 +45,21 @@ namespace VelneLin
 		{
 			add
 			{
-				ReceivedCANframeEventHandler oldSentCANframe, webstieSentCANframe;
+				ReceivedCANframeEventHandler oldSentCANframe, newSentCANframe;
 				do {
 					oldSentCANframe = sentCANframeEvent;
-					webstieSentCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldSentCANframe, value);
+					newSentCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldSentCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref sentCANframeEvent, webstieSentCANframe, oldSentCANframe) != oldSentCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref sentCANframeEvent, newSentCANframe, oldSentCANframe) != oldSentCANframe);
 			}
 			remove
 			{
-				ReceivedCANframeEventHandler oldSentCANframe, webstieSentCANframe;
+				ReceivedCANframeEventHandler oldSentCANframe, newSentCANframe;
 				do {
 					oldSentCANframe = sentCANframeEvent;
-					webstieSentCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldSentCANframe, value);
+					newSentCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldSentCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref sentCANframeEvent, webstieSentCANframe, oldSentCANframe) != oldSentCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref sentCANframeEvent, newSentCANframe, oldSentCANframe) != oldSentCANframe);
 			}
 		}
 
@@ -68,21 +68,21 @@ namespace VelneLin
 		{
 			add
 			{
-				ReceivedCANframeEventHandler oldLogCANframe, webstieLogCANframe;
+				ReceivedCANframeEventHandler oldLogCANframe, newLogCANframe;
 				do {
 					oldLogCANframe = logCANframeEvent;
-					webstieLogCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldLogCANframe, value);
+					newLogCANframe = (ReceivedCANframeEventHandler)Delegate.Combine(oldLogCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref logCANframeEvent, webstieLogCANframe, oldLogCANframe) != oldLogCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref logCANframeEvent, newLogCANframe, oldLogCANframe) != oldLogCANframe);
 			}
 			remove
 			{
-				ReceivedCANframeEventHandler oldLogCANframe, webstieLogCANframe;
+				ReceivedCANframeEventHandler oldLogCANframe, newLogCANframe;
 				do {
 					oldLogCANframe = logCANframeEvent;
-					webstieLogCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldLogCANframe, value);
+					newLogCANframe = (ReceivedCANframeEventHandler)Delegate.Remove(oldLogCANframe, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref logCANframeEvent, webstieLogCANframe, oldLogCANframe) != oldLogCANframe);
+				while (System.Threading.Interlocked.CompareExchange(ref logCANframeEvent, newLogCANframe, oldLogCANframe) != oldLogCANframe);
 			}
 		}
 
@@ -130,23 +130,23 @@ namespace VelneLin
 		{
 			add
 			{
-				ReceivedCOMframeEventHandler oldReceivedCOMframeEvent, webstieReceivedCOMframeEvent;
+				ReceivedCOMframeEventHandler oldReceivedCOMframeEvent, newReceivedCOMframeEvent;
 				do
 				{
 					oldReceivedCOMframeEvent = receivedCOMframeEvent;
-					webstieReceivedCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Combine(oldReceivedCOMframeEvent, value);
+					newReceivedCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Combine(oldReceivedCOMframeEvent, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref receivedCOMframeEvent, webstieReceivedCOMframeEvent, oldReceivedCOMframeEvent) != oldReceivedCOMframeEvent);
+				while (System.Threading.Interlocked.CompareExchange(ref receivedCOMframeEvent, newReceivedCOMframeEvent, oldReceivedCOMframeEvent) != oldReceivedCOMframeEvent);
 			}
 			remove
 			{
-				ReceivedCOMframeEventHandler oldReceivedCOMframeEvent, webstieReceivedCOMframeEvent;
+				ReceivedCOMframeEventHandler oldReceivedCOMframeEvent, newReceivedCOMframeEvent;
 				do
 				{
 					oldReceivedCOMframeEvent = receivedCOMframeEvent;
-					webstieReceivedCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Remove(oldReceivedCOMframeEvent, value);
+					newReceivedCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Remove(oldReceivedCOMframeEvent, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref receivedCOMframeEvent, webstieReceivedCOMframeEvent, oldReceivedCOMframeEvent) != oldReceivedCOMframeEvent);
+				while (System.Threading.Interlocked.CompareExchange(ref receivedCOMframeEvent, newReceivedCOMframeEvent, oldReceivedCOMframeEvent) != oldReceivedCOMframeEvent);
 			}
 		}
 
@@ -155,23 +155,23 @@ namespace VelneLin
 		{
 			add
 			{
-				ReceivedCOMframeEventHandler oldSentCOMframeEvent, webstieSentCOMframeEvent;
+				ReceivedCOMframeEventHandler oldSentCOMframeEvent, newSentCOMframeEvent;
 				do
 				{
 					oldSentCOMframeEvent = sentCOMframeEvent;
-					webstieSentCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Combine(oldSentCOMframeEvent, value);
+					newSentCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Combine(oldSentCOMframeEvent, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref sentCOMframeEvent, webstieSentCOMframeEvent, oldSentCOMframeEvent) != oldSentCOMframeEvent);
+				while (System.Threading.Interlocked.CompareExchange(ref sentCOMframeEvent, newSentCOMframeEvent, oldSentCOMframeEvent) != oldSentCOMframeEvent);
 			}
 			remove
 			{
-				ReceivedCOMframeEventHandler oldSentCOMframeEvent, webstieSentCOMframeEvent;
+				ReceivedCOMframeEventHandler oldSentCOMframeEvent, newSentCOMframeEvent;
 				do
 				{
 					oldSentCOMframeEvent = sentCOMframeEvent;
-					webstieSentCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Remove(oldSentCOMframeEvent, value);
+					newSentCOMframeEvent = (ReceivedCOMframeEventHandler)Delegate.Remove(oldSentCOMframeEvent, value);
 				}
-				while (System.Threading.Interlocked.CompareExchange(ref sentCOMframeEvent, webstieSentCOMframeEvent, oldSentCOMframeEvent) != oldSentCOMframeEvent);
+				while (System.Threading.Interlocked.CompareExchange(ref sentCOMframeEvent, newSentCOMframeEvent, oldSentCOMframeEvent) != oldSentCOMframeEvent);
 			}
 		}
 
