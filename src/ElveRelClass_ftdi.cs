@@ -322,16 +322,16 @@ namespace VelneLin
 
             if (NumElverel != NumElverelConnected)
             {
-                bool mB = NumElverel > NumElverelConnected;
+                bool Connected = NumElverel > NumElverelConnected;
                 NumElverelConnected = NumElverel;
 
-                if (!mB && IsOpen())
+                if (!Connected && IsOpen())
                 {
                         lock (myFtdiDevice)
                         {
-                            byte[] mpB = new byte[0];
+                            byte[] EmptyData = new byte[0];
                             UInt32 numBytesWritten = 0;
-                            FTDI.FT_STATUS ftStatus = myFtdiDevice.Write(mpB, mpB.Length, ref numBytesWritten);
+                            FTDI.FT_STATUS ftStatus = myFtdiDevice.Write(EmptyData, EmptyData.Length, ref numBytesWritten);
 
                             if (ftStatus != FTDI.FT_STATUS.FT_OK)
                             {
@@ -339,7 +339,7 @@ namespace VelneLin
                             }
                         }
                 }
-                OnElveRelStatusChanged(mB);
+                OnElveRelStatusChanged(Connected);
             }
         }
     }
