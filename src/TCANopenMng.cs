@@ -689,7 +689,7 @@ namespace VelneLin
         {
             byte[] data = new byte[8];
 
-            data[0] = (byte)0x23;
+            data[0] = 0x23;
             data[1] = (byte)(VarAddress >> 8);
             data[2] = (byte)(VarAddress >> 16);
             data[3] = (byte)VarAddress;
@@ -808,7 +808,7 @@ namespace VelneLin
                     Req.Status = 1;
                     Req.LastReqTime = DateTime.Now;
 
-                    Driver.CanWrite((uint)0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                    Driver.CanWrite(0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
 
                     return true;
                 }
@@ -823,7 +823,7 @@ namespace VelneLin
                     Req.Status = 1;
                     Req.LastReqTime = DateTime.Now;
 
-                    Driver.CanWrite((uint)0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                    Driver.CanWrite(0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
 
                     return true;
                 }
@@ -846,7 +846,7 @@ namespace VelneLin
                     Req.Status = 1;
                     Req.LastReqTime = DateTime.Now;
 
-                    Driver.CanWrite((uint)0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                    Driver.CanWrite(0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
 
                     return true;
                 }
@@ -858,19 +858,17 @@ namespace VelneLin
                     data[1] = (byte)(Req.VarAddress >> 8);
                     data[2] = (byte)(Req.VarAddress >> 16);
                     data[3] = (byte)Req.VarAddress;
-                    int Value = Req.Data.Length;
                     for (int i = 0; i < 4; i++)
                     {
                         // Expedited write: the 4 value bytes prepared by NewWriteExpeditRequest
                         // are copied as they are.
                         data[4 + i] = Req.Data[i];
-                        Value >>= 8;
                     }
                     Req.NextDataPointer = 5;
                     Req.Status = 1;
                     Req.LastReqTime = DateTime.Now;
 
-                    Driver.CanWrite((uint)0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                    Driver.CanWrite(0x4000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
 
                     return true;
                 }
@@ -969,7 +967,7 @@ namespace VelneLin
 
                                 // Acknowledge each segment right away; the device waits for this
                                 // before sending the next one.
-                                Driver.CanWrite((uint)0x8000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                                Driver.CanWrite(0x8000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
 
                                 Req.NextDataPointer += 7;
                                 if ((Req.Data.Length - Req.NextDataPointer) <= 0)
@@ -1022,7 +1020,7 @@ namespace VelneLin
                             data[2] = (byte)(Req.VarAddress >> 16);
                             data[3] = (byte)Req.VarAddress;
 
-                            Driver.CanWrite((uint)0x8000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
+                            Driver.CanWrite(0x8000 | (uint)Req.DestNode << 7 | (uint)NodeID, true, data.Length, data);
                         }
                         else
                         {

@@ -31,8 +31,7 @@ namespace VelneLin
             if (m_AcqIsRunning) return;
             try
             {
-                byte b = 1;
-                Init(0, 0, b);
+                Init(0, 0, 1);
             }
             catch
             {
