@@ -197,7 +197,7 @@ namespace VelneLin
                 RemoveFromBuffer(12 + Len);
                 return (false);
             }
-            size = (long)((ReceiveBuffer[25] << 24) | (ReceiveBuffer[26] << 16) | (ReceiveBuffer[27] << 8) | ReceiveBuffer[28]);
+            size = (ReceiveBuffer[25] << 24) | (ReceiveBuffer[26] << 16) | (ReceiveBuffer[27] << 8) | ReceiveBuffer[28];
 
             type = ReceiveBuffer[6];
 
